@@ -164,8 +164,8 @@ internal static class Aktualisierung
 
             long gesamt = antwort.Content.Headers.ContentLength ?? 0;
 
-            await using (var ein = await antwort.Content.ReadAsStreamAsync())
-            await using (var aus = File.Create(pfad))
+            using (var ein = await antwort.Content.ReadAsStreamAsync())
+            using (var aus = File.Create(pfad))
             using (var sha = System.Security.Cryptography.IncrementalHash.CreateHash(
                        System.Security.Cryptography.HashAlgorithmName.SHA256))
             {
