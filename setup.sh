@@ -4,7 +4,7 @@
 # Laeuft auch ein zweites Mal.
 set -euo pipefail
 pakete="mono-devel libmono-system-windows-forms4.0-cil
-  ca-certificates-mono libgdiplus xvfb openssl gcc"
+  ca-certificates-mono libgdiplus xvfb xdotool openssl gcc"
 if ! dpkg -s $pakete >/dev/null 2>&1; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends $pakete >/dev/null

@@ -36,6 +36,13 @@ sealed class Programm : IDisposable
         throw new Xunit.Sdk.XunitException("Keine Zeile mit " + text);
     }
 
+    /// <summary>Wählt im offenen Dateidialog eine Datei, wie ein Nutzer: Pfad tippen, Eingabe.</summary>
+    public static void Waehle(string pfad)
+    {
+        Process.Start("xdotool", $"search --sync --name \"Eigene Musik\" windowfocus --sync type --delay 0 \"{pfad}\"")!.WaitForExit();
+        Process.Start("xdotool", "key Return")!.WaitForExit();
+    }
+
     public bool Endet() => prozess.WaitForExit(30000) && prozess.ExitCode == 0;
 
     public void Dispose()

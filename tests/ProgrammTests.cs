@@ -20,19 +20,32 @@ public class ProgrammTests
     }
 
     [Fact]
-    public void SeitenDateienEigeneMusikUndFremdeAdressen()
+    public void UnbekannteDateienUndFremdeAdressen()
     {
-        Directory.CreateDirectory(Start.MusikOrdner);
-        File.WriteAllText(Path.Combine(Start.MusikOrdner, "lied.ogg"), "musik");
-
         using var p = new Programm();
         p.Seite("https://brasavel.app/gibt-es-nicht.js");
         p.Warte("https://brasavel.app/gibt-es-nicht.js 404 Not Found");
-        p.Seite("https://brasavel.app/eigene-musik/lied.ogg");
-        Assert.Equal("https://brasavel.app/eigene-musik/lied.ogg 200 OK | Content-Type: audio/ogg | Cache-Control: no-store | 5 Bytes",
-            p.Warte("lied.ogg"));
         p.Seite("https://example.org/");
         p.Warte("abgebrochen: https://example.org/");
+    }
+
+    [Fact]
+    public void EigeneMusikWirdGewaehltGespieltUndZurueckgesetzt()
+    {
+        string text = Path.Combine(Path.GetTempPath(), "lied.txt"), musik = Path.Combine(Path.GetTempPath(), "lied.mp3");
+        File.WriteAllText(text, "text");
+        File.WriteAllText(musik, "musik");
+
+        using var p = new Programm();
+        p.Seite("{\"a\":\"musikWaehlen\"}");
+        Programm.Waehle(text);
+        p.Warte("gkwMeldung(\"Diese Datei ist keine Musikdatei");
+        p.Seite("{\"a\":\"musikWaehlen\"}");
+        Programm.Waehle(musik);
+        p.Warte("gkwMusikGewaehlt(");
+        string kopie = Path.GetFileName(Assert.Single(Directory.GetFiles(Start.MusikOrdner)));
+        p.Seite("https://brasavel.app/eigene-musik/" + kopie);
+        Assert.EndsWith(" 200 OK | Content-Type: audio/mpeg | Cache-Control: no-store | 5 Bytes", p.Warte(kopie));
 
         p.Seite("{\"a\":\"musikZuruecksetzen\"}");
         p.Seite("{\"a\":\"bereit\"}");
