@@ -23,7 +23,7 @@ if [ -z "${DISPLAY:-}" ]; then
   Xvfb :77 -screen 0 1280x800x24 -nolisten tcp 2>/dev/null & dienste+=($!)
 fi
 dotnet stubs/updates/bin/Debug/net10.0/Updates.dll "$UPDATE_ORDNER" >/dev/null & dienste+=($!)
-until (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; do sleep 0.5; done
+until (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; do kill -0 "${dienste[-1]}"; sleep 0.5; done
 
 if [ "${1:-}" = test ]; then
   mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
