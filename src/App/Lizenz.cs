@@ -22,10 +22,14 @@ internal sealed class Lizenz
 
     private static string Token => File.Exists(Datei) ? File.ReadAllText(Datei).Trim() : "";
 
-    public JsonObject Zustand() => new() { ["aktiv"] = Token != "", ["token"] = Token };
+    public JsonObject Zustand()
+    {
+        string token = Token;
+        return new() { ["aktiv"] = token != "", ["token"] = token };
+    }
 
     public (string plugin, string license, string domain)? UpdateParameter()
-        => Token == "" ? null : (Plugin, Token, Environment.MachineName);
+        => Token is var token && token == "" ? null : (Plugin, token, Environment.MachineName);
 
     public void TokenEntfernen()
     {
@@ -47,7 +51,8 @@ internal sealed class Lizenz
     /// <summary>Fragt den Server noch einmal. Lehnt er ab, ist das Token weg; ohne Verbindung bleibt es.</summary>
     public async Task<JsonObject> Nachpruefen()
     {
-        if (Token != "" && (await Pruefen(Token)).gueltig == false) TokenEntfernen();
+        string token = Token;
+        if (token != "" && (await Pruefen(token)).gueltig == false) TokenEntfernen();
         return Zustand();
     }
 
