@@ -162,12 +162,12 @@ sealed class Hauptfenster : Form
             case "max": WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; break;
             case "zu": zuErlaubt = true; Close(); break;
             case "ziehen":
-                ReleaseCapture(); SendMessage(Handle, 0x00A1, (IntPtr)2, IntPtr.Zero); break;
+                ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero); break;
             case "rand":
                 {
                     int ht = (int?)o?["ht"] ?? 0;
                     if (ht > 0 && WindowState != FormWindowState.Maximized)
-                    { ReleaseCapture(); SendMessage(Handle, 0x00A1, (IntPtr)ht, IntPtr.Zero); }
+                    { ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)ht, IntPtr.Zero); }
                     break;
                 }
             case "update": _ = UpdateFragen(); break;
