@@ -97,17 +97,17 @@ internal static class Aktualisierung
             return (null, "Die Angabe gehört zu einem anderen Programm.");
 
         string sha = ((string?)po["sha256"] ?? "").ToLowerInvariant();
-        string version2 = (string?)po["version"] ?? (string?)jo["version"] ?? "";
+        string angeboteneVersion = (string?)po["version"] ?? (string?)jo["version"] ?? "";
 
-        if (!Neuer(version2, Version))
-            return (new Plan(version2, "", "", hinweis), "");
+        if (!Neuer(angeboteneVersion, Version))
+            return (new Plan(angeboteneVersion, "", "", hinweis), "");
 
         if (!System.Text.RegularExpressions.Regex.IsMatch(sha, "^[0-9a-f]{64}$"))
             return (null, "In der Angabe zur neuen Version fehlt die Prüfsumme.");
         if (!Uri.TryCreate((string?)po["downloadUrl"] ?? "", UriKind.Absolute, out var url) || !EigeneAdresse(url))
             return (null, "Die Adresse der neuen Version zeigt nicht auf updates.example.");
 
-        return (new Plan(version2, sha, url.ToString(), hinweis), "");
+        return (new Plan(angeboteneVersion, sha, url.ToString(), hinweis), "");
     }
 
     // ---------- Laden ----------
@@ -223,9 +223,9 @@ internal static class Aktualisierung
     /// <summary>Liegt a über b. Vergleicht Versionsnummern als Zahlen.</summary>
     public static bool Neuer(string a, string b)
     {
-        int[] T(string v) => v.Split('.').Select(
+        int[] Zahlen(string v) => v.Split('.').Select(
             x => int.TryParse(new string(x.TakeWhile(char.IsDigit).ToArray()), out int n) ? n : 0).ToArray();
-        var x = T(a); var y = T(b);
+        var x = Zahlen(a); var y = Zahlen(b);
         for (int i = 0; i < Math.Max(x.Length, y.Length); i++)
         {
             int u = i < x.Length ? x[i] : 0;
